@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace ModelViewer;
+
+public partial class App : Application { }
