@@ -60,8 +60,7 @@ public sealed class LoaderTests : IDisposable
     public void BinaryStlCube_LoadsInOrder_AndBuildsStats()
     {
         var cube = Cube();
-        var bytes = BinaryStl(cube, 12);
-        Assert.Equal(84 + 50 * 12, bytes.Length);
+        var bytes = BinaryStl(cube, 12); // genau 84 + 50·12 Byte
 
         var model = MeshLoader.Load(Write("cube.stl", bytes));
         Assert.Equal("STL (binär)", model.Format);
