@@ -166,10 +166,10 @@ public partial class MainWindow : Window
 
     private void Fit()
     {
-        double fovV = Cam.FieldOfView / 2 * Math.PI / 180;
+        double fovH = Cam.FieldOfView / 2 * Math.PI / 180;
         // The 1.5 aspect is a fallback before layout has sized Host.
         double aspect = Host.ActualWidth > 0 && Host.ActualHeight > 0 ? Host.ActualWidth / Host.ActualHeight : 1.5;
-        double fovH = Math.Atan(Math.Tan(fovV) / aspect);
+        double fovV = Math.Atan(Math.Tan(fovH) / aspect);
         // The smaller half-angle governs, so the bounding sphere touches the view cone on the
         // tighter side, plus a 5 % margin. With a 45° field, aspect 1.5 and radius 15, the angles
         // are 22.5° and ≈15.4°, giving a distance of ≈ 59.2.
